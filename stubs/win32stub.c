@@ -7,8 +7,8 @@
 #include <X11/Xlib.h>
 #include <X11/Xcursor/Xcursor.h>
 
-typedef struct { int isDc; int w, h; uint32_t *bits; } Obj;    /* a DIB, or a DC with a DIB in it */
-typedef struct { int isDc; Obj *sel; } Dc;
+typedef struct { int w, h; uint32_t *bits; } Obj;   /* a top-down 32-bit DIB */
+typedef struct { Obj *sel; } Dc;                    /* a memory DC and the DIB selected into it */
 typedef struct { int fIcon, xHotspot, yHotspot; Obj *hbmMask, *hbmColor; } IconInfo;
 
 /* libgdiplus ships no headers */
@@ -35,7 +35,7 @@ static Display *X(void) { if (!dpy) dpy = XOpenDisplay(NULL); return dpy; }
 static void *stretchHdc;
 static int stretchMode;
 
-void *CreateCompatibleDC(void *hdc) { Dc *dc = calloc(1, sizeof(Dc)); dc->isDc = 1; return dc; }
+void *CreateCompatibleDC(void *hdc) { return calloc(1, sizeof(Dc)); }
 int DeleteDC(void *hdc) { free(hdc); return 1; }
 
 void *SelectObject(void *hdc, void *obj) {
