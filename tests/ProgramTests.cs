@@ -77,6 +77,7 @@ namespace MacVnc.Tests {
         [Fact]
         public void PromptsSignsInShowsTheMacAndComesBackToThePrompt() {
             string config = Path.Combine(Path.GetTempPath(), "macvnc-program-" + Guid.NewGuid().ToString("N"));
+            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             try {
                 using(var x = new Xvnc()) {
@@ -121,7 +122,7 @@ namespace MacVnc.Tests {
                 }
                 Assert.Contains("host=127.0.0.1::", File.ReadAllText(Path.Combine(config, "MacVNC", "settings.txt")));
             } finally {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
                 if(Directory.Exists(config)) Directory.Delete(config, true);
             }
         }
