@@ -131,4 +131,16 @@ namespace MacVnc.Tests {
         public Msg Rect(int x, int y, int w, int h, int enc) { return U16(x, y, w, h).U32(enc); }
         public byte[] Bytes { get { return m.ToArray(); } }
     }
+
+    // Points Settings at a fresh folder for the test's life, so the user's own file stays untouched.
+    sealed class TempConfig : IDisposable {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "macvnc-config-" + Guid.NewGuid().ToString("N"));
+        readonly string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        public TempConfig() { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir); }
+        public string SettingsFile { get { return Path.Combine(dir, "MacVNC", "settings.txt"); } }
+        public void Dispose() {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
+            if(Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
 }

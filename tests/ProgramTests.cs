@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -76,10 +75,7 @@ namespace MacVnc.Tests {
 
         [Fact]
         public void PromptsSignsInShowsTheMacAndComesBackToThePrompt() {
-            string config = Path.Combine(Path.GetTempPath(), "macvnc-program-" + Guid.NewGuid().ToString("N"));
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            try {
+            using(var config = new TempConfig()) {
                 using(var x = new Xvnc()) {
                     x.Run("xsetroot", "-solid #0000ff");
                     var main = new Thread(() => typeof(Settings).Assembly.EntryPoint.Invoke(null, null));
@@ -99,14 +95,9 @@ namespace MacVnc.Tests {
                     Do(again, () => Fill(again, host, "secret12"));
 
                     var viewer = (ViewerForm)WaitFor(f => f is ViewerForm);
-                    var display = Get(viewer, () => viewer.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<DisplayControl>()).Single());
+                    var display = Get(viewer, () => Session.DisplayOf(viewer));
                     Assert.Equal(320, Get(viewer, () => display.FbWidth));
-                    Func<int> centre = () => Get(viewer, () => {
-                        using(var b = new Bitmap(display.Width, display.Height)) {
-                            display.DrawToBitmap(b, new Rectangle(0, 0, b.Width, b.Height));
-                            return b.GetPixel(b.Width / 2, b.Height / 2).ToArgb() & 0xFFFFFF;
-                        }
-                    });
+                    Func<int> centre = () => Get(viewer, () => Session.Painted(display, 0.5, 0.5));
                     var sw = Stopwatch.StartNew();
                     while(centre() != 0x0000FF && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
                     Assert.Equal(0x0000FF, centre());
@@ -120,10 +111,7 @@ namespace MacVnc.Tests {
                     Do(last, () => last.CancelButton.PerformClick());
                     Assert.True(main.Join(10000));
                 }
-                Assert.Contains("host=127.0.0.1::", File.ReadAllText(Path.Combine(config, "MacVNC", "settings.txt")));
-            } finally {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
-                if(Directory.Exists(config)) Directory.Delete(config, true);
+                Assert.Contains("host=127.0.0.1::", File.ReadAllText(config.SettingsFile));
             }
         }
     }

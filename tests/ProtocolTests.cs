@@ -339,20 +339,14 @@ namespace MacVnc.Tests {
 
         [Fact]
         public void SettingsAreSavedAndReadBack() {
-            string dir = Path.Combine(Path.GetTempPath(), "macvnc-settings-" + Guid.NewGuid().ToString("N"));
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-            try {
+            using(var config = new TempConfig()) {
                 var s = new Settings { LastHost = "mac::5901", Scale = "150", Smooth = false, CtrlIsCmd = false,
                     CmdAsMeta = true, KeepAwake = true, AutoReconnect = false };
                 s.Save();
-                Assert.True(File.Exists(Path.Combine(dir, "MacVNC", "settings.txt")));
+                Assert.True(File.Exists(config.SettingsFile));
                 var r = Settings.Load();
                 Assert.Equal(new object[] { "mac::5901", "150", false, false, true, true, false },
                     new object[] { r.LastHost, r.Scale, r.Smooth, r.CtrlIsCmd, r.CmdAsMeta, r.KeepAwake, r.AutoReconnect });
-            } finally {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
-                if(Directory.Exists(dir)) Directory.Delete(dir, true);
             }
         }
     }

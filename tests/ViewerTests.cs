@@ -24,8 +24,20 @@ namespace MacVnc.Tests {
             Form = new ViewerForm(Client, Settings, new ConnectionInfo("127.0.0.1", Srv.Port, ""));
             Form.Show();
             Srv.Next(3);
-            Display = Form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<DisplayControl>()).Single();
+            Display = DisplayOf(Form);
             Bar = Form.Controls.OfType<ToolStrip>().Single();
+        }
+
+        public static DisplayControl DisplayOf(ViewerForm f) {
+            return f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<DisplayControl>()).Single();
+        }
+
+        // The colour the display paints at this share of its width and height.
+        public static int Painted(DisplayControl d, double fx, double fy) {
+            using(var b = new Bitmap(d.Width, d.Height)) {
+                d.DrawToBitmap(b, new Rectangle(0, 0, b.Width, b.Height));
+                return b.GetPixel((int)(b.Width * fx), (int)(b.Height * fy)).ToArgb() & 0xFFFFFF;
+            }
         }
 
         public T Item<T>(string text) where T : ToolStripItem {
@@ -87,17 +99,8 @@ namespace MacVnc.Tests {
             using(var v = new Session()) {
                 v.Srv.Send(new Msg().U8(0, 0).U16(1).Rect(0, 0, 64, 48, 2).U32(1).Px(0xFF0000).Px(0x00FF00).U16(32, 0, 32, 48));
                 v.Srv.Next(3);
-                var size = v.Display.ClientSize;
-                Func<Bitmap> shot = () => {
-                    var b = new Bitmap(size.Width, size.Height);
-                    v.Display.DrawToBitmap(b, new Rectangle(Point.Empty, size));
-                    return b;
-                };
-                FakeServer.Pump(() => {
-                    using(var b = shot()) return (b.GetPixel(size.Width / 4, size.Height / 2).ToArgb() & 0xFFFFFF) == 0xFF0000;
-                });
-                using(var b = shot())
-                    Assert.Equal(0x00FF00, b.GetPixel(size.Width * 3 / 4, size.Height / 2).ToArgb() & 0xFFFFFF);
+                FakeServer.Pump(() => Session.Painted(v.Display, 0.25, 0.5) == 0xFF0000);
+                Assert.Equal(0x00FF00, Session.Painted(v.Display, 0.75, 0.5));
             }
         }
 
