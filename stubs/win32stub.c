@@ -20,14 +20,11 @@ extern int GdipDrawImageRectRectI(void *g, void *img, int dx, int dy, int dw, in
                                   int sw, int sh, int unit, void *attrs, void *cb, void *data);
 extern int GdipGetCompositingMode(void *g, int *mode);
 extern int GdipSetCompositingMode(void *g, int mode);
-extern int GdipGetInterpolationMode(void *g, int *mode);
-extern int GdipSetInterpolationMode(void *g, int mode);
 extern int GdipGetImageWidth(void *img, unsigned *w);
 extern int GdipGetImageHeight(void *img, unsigned *h);
 extern int GdipBitmapGetPixel(void *bmp, int x, int y, uint32_t *argb);
 
-enum { PixelFormat32bppRGB = 0x22009, UnitPixel = 2, SourceCopy = 1, Bilinear = 3, NearestNeighbor = 5,
-       HALFTONE = 4 };
+enum { PixelFormat32bppRGB = 0x22009, UnitPixel = 2, SourceCopy = 1, HALFTONE = 4 };
 
 static Display *dpy;
 static Display *X(void) { if (!dpy) dpy = XOpenDisplay(NULL); return dpy; }
@@ -73,20 +70,30 @@ int SetBrushOrgEx(void *hdc, int x, int y, void *prev) { return 1; }
 int StretchBlt(void *hdc, int x, int y, int w, int h, void *src, int sx, int sy, int sw, int sh, int rop) {
     Obj *dib = ((Dc *)src)->sel;
     void *g = hdc, *bmp = NULL;
-    int comp, interp, ok;
-    if (!dib || GdipCreateBitmapFromScan0(dib->w, dib->h, dib->w * 4, PixelFormat32bppRGB, dib->bits, &bmp))
+    uint32_t *bits, *near = NULL;
+    int comp, ok, i, j, stride;
+    if (!dib) return 0;
+    bits = dib->bits; stride = dib->w;
+    /* libgdiplus smooths every scaled draw, so any mode but HALFTONE picks the nearest pixels here */
+    if (!(hdc == stretchHdc && stretchMode == HALFTONE) && (w != sw || h != sh)) {
+        near = malloc((size_t)w * h * 4);
+        for (j = 0; j < h; j++)
+            for (i = 0; i < w; i++) near[j * w + i] = bits[(sy + j * sh / h) * stride + sx + i * sw / w];
+        bits = near; stride = w; sx = sy = 0; sw = w; sh = h;
+    }
+    if (GdipCreateBitmapFromScan0(near ? w : dib->w, near ? h : dib->h, stride * 4, PixelFormat32bppRGB, bits, &bmp)) {
+        free(near);
         return 0;
+    }
     GdipReleaseDC(g, hdc);
     GdipGetCompositingMode(g, &comp);
-    GdipGetInterpolationMode(g, &interp);
     /* The DIB's top byte is zero; SourceCopy keeps it from blending onto what is on screen. */
     GdipSetCompositingMode(g, SourceCopy);
-    GdipSetInterpolationMode(g, hdc == stretchHdc && stretchMode == HALFTONE ? Bilinear : NearestNeighbor);
     ok = GdipDrawImageRectRectI(g, bmp, x, y, w, h, sx, sy, sw, sh, UnitPixel, NULL, NULL, NULL) == 0;
     GdipSetCompositingMode(g, comp);
-    GdipSetInterpolationMode(g, interp);
     GdipGetDC(g, &hdc);
     GdipDisposeImage(bmp);
+    free(near);
     return ok;
 }
 
