@@ -71,17 +71,17 @@ int StretchBlt(void *hdc, int x, int y, int w, int h, void *src, int sx, int sy,
     Obj *dib = ((Dc *)src)->sel;
     void *g = hdc, *bmp = NULL;
     uint32_t *bits, *near = NULL;
-    int comp, ok, i, j, stride;
+    int comp, ok, i, j, bw, bh;
     if (!dib) return 0;
-    bits = dib->bits; stride = dib->w;
+    bits = dib->bits; bw = dib->w; bh = dib->h;
     /* libgdiplus smooths every scaled draw, so any mode but HALFTONE picks the nearest pixels here */
     if (!(hdc == stretchHdc && stretchMode == HALFTONE) && (w != sw || h != sh)) {
-        near = malloc((size_t)w * h * 4);
+        bits = near = malloc((size_t)w * h * 4);
         for (j = 0; j < h; j++)
-            for (i = 0; i < w; i++) near[j * w + i] = bits[(sy + j * sh / h) * stride + sx + i * sw / w];
-        bits = near; stride = w; sx = sy = 0; sw = w; sh = h;
+            for (i = 0; i < w; i++) near[j * w + i] = dib->bits[(sy + j * sh / h) * dib->w + sx + i * sw / w];
+        bw = sw = w; bh = sh = h; sx = sy = 0;
     }
-    if (GdipCreateBitmapFromScan0(near ? w : dib->w, near ? h : dib->h, stride * 4, PixelFormat32bppRGB, bits, &bmp)) {
+    if (GdipCreateBitmapFromScan0(bw, bh, bw * 4, PixelFormat32bppRGB, bits, &bmp)) {
         free(near);
         return 0;
     }
