@@ -115,8 +115,8 @@ namespace MacVnc {
 			pressed.Clear();
 			buttonMask = 0;
 			client = c;
-			Subscribe();
 			lock (dibLock) CreateDib(c.Fb.W, c.Fb.H);
+			Subscribe();
 			var h = FramebufferSizeChanged;
 			if (h != null) h(this, EventArgs.Empty);
 			Invalidate();

@@ -364,7 +364,12 @@ namespace MacVnc {
                     attempt++;
                     continue;
                 }
-                // success
+                // Success. A window that closed meanwhile has no handle left to post to, so the
+                // new client is closed here.
+                if(shuttingDown) {
+                    nc.Close();
+                    return;
+                }
                 PostToUi(delegate { FinishReconnect(nc); });
                 return;
             }
