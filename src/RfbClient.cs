@@ -221,8 +221,8 @@ namespace MacVnc
                     throw new IOException("The server refused the connection: " + ReadReason());
                 if (chosen != 1 && chosen != 2)
                 {
-                    var offered2 = new List<int>(); offered2.Add(chosen);
-                    throw new IOException(NoSupportedAuthMessage(offered2));
+                    var offered = new List<int>(); offered.Add(chosen);
+                    throw new IOException(NoSupportedAuthMessage(offered));
                 }
             }
 
@@ -597,8 +597,8 @@ namespace MacVnc
                         }
                         else if (sub == 128 || sub >= 130) // plain (128) or palette (130..255) RLE, with per-run lengths
                         {
-                            bool isRleMode = sub >= 130;
-                            if (isRleMode)
+                            bool paletteRle = sub >= 130;
+                            if (paletteRle)
                             {
                                 for (int i = 0; i < sub - 128; i++)
                                 {
@@ -607,11 +607,11 @@ namespace MacVnc
                                 }
                             }
                             int want = tw * th;
-                            int n = 0, tile = 0, cy = 0; // n = pixels consumed; tile/cy = destination column/row within this tile
+                            int n = 0, cx = 0, cy = 0; // n = pixels consumed; cx/cy = destination column/row within this tile
                             while (n < want)
                             {
                                 int pix; int runLen;
-                                if (isRleMode)
+                                if (paletteRle)
                                 {
                                     int b = data[o++];
                                     // The low 7 bits index the palette; the top bit says a run
@@ -640,8 +640,8 @@ namespace MacVnc
                                 n += runLen;
                                 while (runLen-- > 0)
                                 {
-                                    px[(ty + cy) * fbW + tx + tile] = pix;
-                                    if (++tile == tw) { tile = 0; cy++; }
+                                    px[(ty + cy) * fbW + tx + cx] = pix;
+                                    if (++cx == tw) { cx = 0; cy++; }
                                 }
                             }
                         }
