@@ -298,9 +298,9 @@ namespace MacVnc {
 				bool empty = shape.W == 0 || shape.H == 0;	// macOS "no cursor" form
 				// Each side is clamped to 1..256 pixels. An empty shape becomes a 1×1 transparent
 				// cursor, which hides the pointer.
-				int url = empty ? 1 : Clamp((int)Math.Round(shape.W * s), 1, 256);
-				int vrl = empty ? 1 : Clamp((int)Math.Round(shape.H * s), 1, 256);
-				using (var bmp = new Bitmap(url, vrl, PixelFormat.Format32bppArgb)) {
+				int scaledW = empty ? 1 : Clamp((int)Math.Round(shape.W * s), 1, 256);
+				int scaledH = empty ? 1 : Clamp((int)Math.Round(shape.H * s), 1, 256);
+				using (var bmp = new Bitmap(scaledW, scaledH, PixelFormat.Format32bppArgb)) {
 					using (var g = Graphics.FromImage(bmp)) {
 						g.Clear(Color.Transparent);
 						if (!empty) {
@@ -315,7 +315,7 @@ namespace MacVnc {
 								g.InterpolationMode = s < 1 ? InterpolationMode.HighQualityBicubic
 								                            : InterpolationMode.NearestNeighbor;
 								g.PixelOffsetMode = PixelOffsetMode.Half;
-								g.DrawImage(src, new Rectangle(0, 0, url, vrl));
+								g.DrawImage(src, new Rectangle(0, 0, scaledW, scaledH));
 							}
 						}
 					}
@@ -327,8 +327,8 @@ namespace MacVnc {
 					GetIconInfo(tmp, out info);
 					DestroyIcon(tmp);
 					info.fIcon = false;
-					info.xHotspot = empty ? 0 : Clamp((int)Math.Round(shape.HotX * s), 0, url - 1);
-					info.yHotspot = empty ? 0 : Clamp((int)Math.Round(shape.HotY * s), 0, vrl - 1);
+					info.xHotspot = empty ? 0 : Clamp((int)Math.Round(shape.HotX * s), 0, scaledW - 1);
+					info.yHotspot = empty ? 0 : Clamp((int)Math.Round(shape.HotY * s), 0, scaledH - 1);
 					hicon = CreateIconIndirect(ref info);
 					if (info.hbmMask != IntPtr.Zero) DeleteObject(info.hbmMask);
 					if (info.hbmColor != IntPtr.Zero) DeleteObject(info.hbmColor);
@@ -398,7 +398,7 @@ namespace MacVnc {
 		public override bool PreProcessMessage(ref Message msg) {
 			// Stop the Form from eating Tab, arrows, Return etc for its own navigation;
 			// send those to the remote desktop instead.
-			if (msg.Msg >= 0x100 && msg.Msg <= 0x107) return false;
+			if (msg.Msg >= WM_KEYDOWN && msg.Msg <= WM_SYSDEADCHAR) return false;
 			return base.PreProcessMessage(ref msg);
 		}
 
@@ -406,13 +406,13 @@ namespace MacVnc {
 			switch (m.Msg) {
 			// No base.WndProc/DefWndProc for keyboard traffic — keeps keystrokes away
 			// from default handlers that might turn them into menu mnemonics or beeps.
-			case 0x100: case 0x104:	// WM_KEYDOWN / WM_SYSKEYDOWN
+			case WM_KEYDOWN: case WM_SYSKEYDOWN:
 				HandleKey(m, true); return;
-			case 0x101: case 0x105:	// WM_KEYUP / WM_SYSKEYUP
+			case WM_KEYUP: case WM_SYSKEYUP:
 				HandleKey(m, false); return;
-			case 0x102: case 0x103: case 0x106: case 0x107:	// WM_CHAR
+			case WM_CHAR: case WM_DEADCHAR: case WM_SYSCHAR: case WM_SYSDEADCHAR:
 				return;	// translated from the raw keystroke instead
-			case 0x20E:	// WM_MOUSEHWHEEL
+			case WM_MOUSEHWHEEL:
 				// High word of wParam: positive = right (VNC button 7), negative = left (button 6).
 				hwheelAccum += (short)((unchecked((int)(long)m.WParam) >> 16) & 0xffff);
 				while (hwheelAccum >= 120) { ClickButton(64); hwheelAccum -= 120; }
@@ -486,9 +486,9 @@ namespace MacVnc {
 			case 0x10: sym = (uint)(scan == 0x36 ? 0xffe2 : 0xffe1); break; // Shift_R : Shift_L
 			// With CtrlIsCmd, Ctrl and the Windows keys trade roles: Ctrl sends Command and the
 			// Windows keys send Control_L.
-			case 0x11: sym = (uint)(CtrlIsCmd ? (int)CmdSym : (ext ? 0xffe4 : 0xffe3)); break; // ⌘ : Control_R / Control_L
+			case 0x11: sym = CtrlIsCmd ? CmdSym : (uint)(ext ? 0xffe4 : 0xffe3); break; // ⌘ : Control_R / Control_L
 			case 0x12: sym = (uint)(ext ? 0xffea : 0xffe9); break;	// Alt_R : Alt_L
-			case 0x5B: case 0x5C:	sym = (uint)(CtrlIsCmd ? 0xffe3 : CmdSym); break; // ⌃ : ⌘
+			case 0x5B: case 0x5C:	sym = CtrlIsCmd ? 0xffe3 : CmdSym; break; // ⌃ : ⌘
 			case 0x5D: sym = 0xff67; break;					// Menu
 			case 0x6A: sym = 0xffaa; break;					// KP_Multiply
 			case 0x6B: sym = 0xffab; break;					// KP_Add
