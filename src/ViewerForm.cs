@@ -64,20 +64,18 @@ namespace MacVnc {
             // ----- toolbar -------------------------------------------------
             bar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Top };
             bar.Items.Add(new ToolStripLabel("Scale:"));
-            ToolStripComboBox box = new ToolStripComboBox();
-            box.DropDownStyle = ComboBoxStyle.DropDownList;
-            box.AutoSize = false;
-            box.Width = 120;
-            scaleBox = box;
+            scaleBox = new ToolStripComboBox();
+            scaleBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            scaleBox.AutoSize = false;
+            scaleBox.Width = 120;
             scaleBox.Items.Add("Fit to window");
             foreach(int z in Zooms)
                 scaleBox.Items.Add(z + "%");
             bar.Items.Add(scaleBox);
-            ToolStripButton sb = new ToolStripButton("Smooth");
-            sb.CheckOnClick = true;
-            sb.Checked = s.Smooth;
-            sb.ToolTipText = "Smooth (higher quality) scaling";
-            smoothBtn = sb;
+            smoothBtn = new ToolStripButton("Smooth");
+            smoothBtn.CheckOnClick = true;
+            smoothBtn.Checked = s.Smooth;
+            smoothBtn.ToolTipText = "Smooth (higher quality) scaling";
             bar.Items.Add(smoothBtn);
 
             bar.Items.Add(new ToolStripSeparator());
@@ -101,7 +99,7 @@ namespace MacVnc {
             bar.Items.Add(kb);
 
             // --- keep the connection up ----------------------------------
-            ToolStripDropDownButton ck = new ToolStripDropDownButton("Keep alive");
+            ToolStripDropDownButton keepAlive = new ToolStripDropDownButton("Keep alive");
             keepAwakeItem = new ToolStripMenuItem(
                 "Keep the Mac awake (tap Shift when idle)");
             keepAwakeItem.CheckOnClick = true;
@@ -109,19 +107,18 @@ namespace MacVnc {
             autoReconnectItem = new ToolStripMenuItem("Reconnect automatically");
             autoReconnectItem.CheckOnClick = true;
             autoReconnectItem.Checked = s.AutoReconnect;
-            ck.DropDownItems.Add(keepAwakeItem);
-            ck.DropDownItems.Add(autoReconnectItem);
-            bar.Items.Add(ck);
+            keepAlive.DropDownItems.Add(keepAwakeItem);
+            keepAlive.DropDownItems.Add(autoReconnectItem);
+            bar.Items.Add(keepAlive);
 
             ToolStripButton full = new ToolStripButton("Full screen (F11)");
             bar.Items.Add(full);
             ToolStripButton bye = new ToolStripButton("Disconnect");
             bye.Alignment = ToolStripItemAlignment.Right;
             bar.Items.Add(bye);
-            ToolStripLabel status = new ToolStripLabel("connecting");
-            status.Alignment = ToolStripItemAlignment.Right;
-            status.ToolTipText = "Link status and last round-trip time";
-            statusLabel = status;
+            statusLabel = new ToolStripLabel("connecting");
+            statusLabel.Alignment = ToolStripItemAlignment.Right;
+            statusLabel.ToolTipText = "Link status and last round-trip time";
             bar.Items.Add(statusLabel);
 
             // ----- reconnect banner (hidden until the link drops) ----------
@@ -164,11 +161,11 @@ namespace MacVnc {
             ClientSize = new Size(Math.Max(400, (int)(c.Fb.W * fit)),
                                   Math.Max(300, (int)(c.Fb.H * fit) + chrome));
 
-            int ch = 0;
+            int choice = 0;
             for(int z = 0; z < Zooms.Length; z++)
                 if(s.Scale == Zooms[z].ToString())
-                    ch = z + 1;  // +1 because item 0 is "Fit to window"
-            scaleBox.SelectedIndex = ch;
+                    choice = z + 1;  // +1 because item 0 is "Fit to window"
+            scaleBox.SelectedIndex = choice;
             // This is called directly because the SelectedIndexChanged handler is attached only
             // further down.
             ApplyScale();
@@ -306,7 +303,7 @@ namespace MacVnc {
             // at most once a minute.
             if(keepAwakeItem.Checked &&
                display.SecondsSinceUserInput >= AwakeIdleSeconds &&
-               Environment.TickCount - lastNudgeTicks >= 60000)  {
+               Environment.TickCount - lastNudgeTicks >= AwakeRepeatSeconds * 1000)  {
                 c.SendKeepAwakeTap();
                 lastNudgeTicks = Environment.TickCount;
             }
@@ -443,14 +440,14 @@ namespace MacVnc {
             int dw = (int)Math.Round(display.FbWidth * display.FixedScale);
             int dh = (int)Math.Round(display.FbHeight * display.FixedScale);
             display.Size = new Size(dw, dh);
-            Size client = host.ClientSize;
+            Size panel = host.ClientSize;
             // When the display is smaller than the panel it is centred: a 640-wide display in a
             // 1000-wide panel sits at x 180. When it is larger, the offset is 0 plus
             // AutoScrollPosition, which is zero or negative once scrolled.
             display.Location = new Point(
-                Math.Max(0, (client.Width - dw) / 2) +
+                Math.Max(0, (panel.Width - dw) / 2) +
                     host.AutoScrollPosition.X,
-                Math.Max(0, (client.Height - dh) / 2) +
+                Math.Max(0, (panel.Height - dh) / 2) +
                     host.AutoScrollPosition.Y);
         }
 
@@ -475,8 +472,7 @@ namespace MacVnc {
                 // The window is made Normal before Bounds is set, because a maximized window would
                 // not take the screen bounds.
                 WindowState = FormWindowState.Normal;
-                Rectangle scr = Screen.FromControl(this).Bounds;
-                Bounds = scr;
+                Bounds = Screen.FromControl(this).Bounds;
                 fullScreen = true;
             } else  {
                 FormBorderStyle = FormBorderStyle.Sizable;
