@@ -1,6 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 
 namespace MacVnc {
     /// <summary>

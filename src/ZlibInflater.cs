@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.IO;
-using System.Net.Sockets;
-using System.Windows.Forms;
 
 namespace MacVnc
 {
@@ -129,32 +125,32 @@ internal sealed class ZlibInflater
             for (int i = 0; i < ncode; i++)
                 cl[ClOrder[i]] = Bits(3);
             int clbits = Build(cl, 0, 19, clTab);
-            int total = nlen + ndist, i2 = 0;
-            while (i2 < total)
+            int total = nlen + ndist, filled = 0;
+            while (filled < total)
             {
                 int sym = Decode(clTab, clbits);
                 if (sym < 16)
                 {
-                    lens[i2++] = sym;
+                    lens[filled++] = sym;
                     continue;
                 }
                 int n, prev = 0;
                 if (sym == 16)
                 {
-                    if (i2 == 0)
+                    if (filled == 0)
                         throw new InvalidDataException("ZRLE: bad code lengths.");
-                    prev = lens[i2 - 1];
+                    prev = lens[filled - 1];
                     n = 3 + Bits(2);
                 }
                 else if (sym == 17)
                     n = 3 + Bits(3);
                 else
                     n = 11 + Bits(7);
-                if (i2 + n > total)
+                if (filled + n > total)
                     throw new InvalidDataException("ZRLE: bad code lengths.");
                 // Codes 17 and 18 repeat zero, since prev stays 0.
                 while (n-- > 0)
-                    lens[i2++] = prev;
+                    lens[filled++] = prev;
             }
             int litbits = Build(lens, 0, nlen, litTab);
             int distbits = Build(lens, nlen, ndist, distTab);
